@@ -27,8 +27,7 @@ namespace UnityEngine
                 return (T)original.MemberwiseClone();
             }
             var map = new Dictionary<Object, Object>();
-            GameObject source = original as GameObject ?? ((Component)(Object)original).gameObject;
-            GameObject copy = Copy(source, null, map);
+            GameObject copy = Copy((GameObject)(Object)original, null, map);
             // References between the copied objects point into the copy, as in the engine.
             foreach (Component component in copy.GetComponentsInChildren<Component>())
             {
@@ -201,15 +200,15 @@ namespace UnityEngine
     {
         internal bool started;
 
-        internal void RunMessage(string method)
+        internal object RunMessage(string method)
         {
-            GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null);
+            return GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes)?.Invoke(this, null);
         }
 
         // Runs the named method, private ones included, up to its first yield, then once a frame.
         public void StartCoroutine(string methodName)
         {
-            var routine = (IEnumerator)GetType().GetMethod(methodName, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, Type.EmptyTypes).Invoke(this, null);
+            var routine = (IEnumerator)RunMessage(methodName);
             if (routine.MoveNext())
             {
                 Engine.coroutines.Add((this, routine));
@@ -293,7 +292,7 @@ namespace UnityEngine
         public static void Frame()
         {
             List<MonoBehaviour> behaviours = Object.world.Where(g => g.activeInHierarchy).SelectMany(g => g.components.OfType<MonoBehaviour>()).ToList();
-            foreach (MonoBehaviour behaviour in behaviours.Where(b => !b.started).ToList())
+            foreach (MonoBehaviour behaviour in behaviours.Where(b => !b.started))
             {
                 behaviour.started = true;
                 behaviour.RunMessage("Start");
@@ -309,7 +308,7 @@ namespace UnityEngine
                     coroutines.Remove(coroutine);
                 }
             }
-            foreach (Object obj in destroying.ToList())
+            foreach (Object obj in destroying)
             {
                 if (obj is GameObject gameObject)
                 {
