@@ -135,15 +135,13 @@ namespace Functions
 
         void SpawnBodyPart(string exclusion)
         {
-            UnitBlueprint blueprint;
             // The implicit conversion uses Unity's object test, so a destroyed blueprint counts as
             // absent, not just a null reference.
-            bool test = unitBlueprint;
-            if (test)
+            if (unitBlueprint)
             {
                 // The blueprint is cloned so that clearing health, weapons, mount and children
                 // never changes the dead unit's own blueprint.
-                blueprint = Object.Instantiate(unitBlueprint);
+                UnitBlueprint blueprint = Object.Instantiate(unitBlueprint);
                 blueprint.health = 0f;
                 blueprint.Mount = null;
                 blueprint.LeftWeapon = null;
@@ -189,12 +187,10 @@ namespace Functions
                                 // zero, so the copy shows only that one piece; e.g. keeping
                                 // "M_Arm" hides "M_Leg" and "M_Head".
                                 setParent.gameObject.transform.localScale *= 0f;
-                                ConfigurableJoint joint;
                                 // A zero scale on the limb alone leaves the jointed parent bone
                                 // visible, so a parent that carries a ConfigurableJoint is scaled
                                 // to zero as well.
-                                bool hasJoint = setParent.transform.parent.gameObject.TryGetComponent<ConfigurableJoint>(out joint);
-                                if (hasJoint)
+                                if (setParent.transform.parent.gameObject.TryGetComponent<ConfigurableJoint>(out _))
                                 {
                                     setParent.transform.parent.gameObject.transform.localScale *= 0f;
                                 }
@@ -220,11 +216,9 @@ namespace Functions
 
         void SpawnBodyPartMammoth(string exclusion)
         {
-            UnitBlueprint blueprint;
-            bool test = unitBlueprint;
-            if (test)
+            if (unitBlueprint)
             {
-                blueprint = Object.Instantiate(unitBlueprint);
+                UnitBlueprint blueprint = Object.Instantiate(unitBlueprint);
                 blueprint.health = 0f;
                 blueprint.Mount = null;
                 blueprint.LeftWeapon = null;
@@ -262,9 +256,7 @@ namespace Functions
                             if (setParent.gameObject.name.Contains("M_") && !setParent.gameObject.name.Contains(exclusion))
                             {
                                 setParent.gameObject.transform.localScale *= 0f;
-                                ConfigurableJoint joint;
-                                bool hasJoint = setParent.transform.parent.gameObject.TryGetComponent<ConfigurableJoint>(out joint);
-                                if (hasJoint)
+                                if (setParent.transform.parent.gameObject.TryGetComponent<ConfigurableJoint>(out _))
                                 {
                                     setParent.transform.parent.gameObject.transform.localScale *= 0f;
                                 }
