@@ -296,7 +296,7 @@ namespace Functions
 
         public void Start()
         {
-            unit = base.gameObject.GetComponentInChildren<Unit>();
+            unit = gameObject.GetComponentInChildren<Unit>();
         }
 
         public void Update()
