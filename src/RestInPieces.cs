@@ -39,13 +39,13 @@ namespace RestInPieces
             harmony.PatchAll();
             // FindObjectsOfTypeAll also returns prefabs and inactive objects, so unit templates
             // get GoreMechanic and later spawned units carry it.
-            GameObject[] gameObjectsWithUnit = Resources.FindObjectsOfTypeAll<GameObject>();
+            GameObject[] gameObjects = Resources.FindObjectsOfTypeAll<GameObject>();
 
-            for (int i = 0; i < gameObjectsWithUnit.Length; ++i)
+            for (int i = 0; i < gameObjects.Length; ++i)
             {
-                if (gameObjectsWithUnit[i].GetComponent<Landfall.TABS.Unit>())
+                if (gameObjects[i].GetComponent<Landfall.TABS.Unit>())
                 {
-                    gameObjectsWithUnit[i].AddComponent<GoreMechanic>();
+                    gameObjects[i].AddComponent<GoreMechanic>();
                 }
             }
             Debug.Log("Loaded RestInPieces Successfully!");
@@ -101,11 +101,11 @@ namespace Functions
             {
                 // One copy of the whole unit is spawned for each "M_" limb, each copy keeping one
                 // limb; a unit with no such limbs is destroyed without leaving pieces.
-                foreach (SetParent i in unit.GetComponentsInChildren<SetParent>())
+                foreach (SetParent setParent in unit.GetComponentsInChildren<SetParent>())
                 {
-                    if (i.gameObject.name.Contains("M_"))
+                    if (setParent.gameObject.name.Contains("M_"))
                     {
-                        SpawnBodyPart(i.gameObject.name);
+                        SpawnBodyPart(setParent.gameObject.name);
                     }
                 }
                 // The unit is destroyed only after all copies are spawned, because SpawnBodyPart
@@ -121,11 +121,11 @@ namespace Functions
                 }
                 if (unit.RigType == Stitcher.TransformCatalog.RigType.Mammoth)
                 {
-                    foreach (SetParent i in unit.GetComponentsInChildren<SetParent>())
+                    foreach (SetParent setParent in unit.GetComponentsInChildren<SetParent>())
                     {
-                        if (i.gameObject.name.Contains("M_"))
+                        if (setParent.gameObject.name.Contains("M_"))
                         {
-                            SpawnBodyPartMammoth(i.gameObject.name);
+                            SpawnBodyPartMammoth(setParent.gameObject.name);
                         }
                     }
                     Object.Destroy(unit.gameObject);
